@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace MessageToast
+{
+    public interface IMessageDispatcher
+    {
+        Task SendToastMessageAsync(string messageBody, int version);
+    }
+}
