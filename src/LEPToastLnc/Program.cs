@@ -178,6 +178,7 @@ namespace LEPToastLnc
                   // launch custom toast msg
                   if (Win10Toast.CreateWin10Toast(iMsgType) == true)
                   {
+                     new System.Windows.Forms.Timer() { Interval = APP_AUTO_CLOSING_TIMER, Enabled = true }.Tick += ToastEventTimer;
                      Application.Run();
                   }
                }
@@ -193,6 +194,7 @@ namespace LEPToastLnc
             {
                 if (ShowToast())
                 {
+                    new System.Windows.Forms.Timer() { Interval = APP_AUTO_CLOSING_TIMER, Enabled = true }.Tick += ToastEventTimer;
                     Application.Run();
                 }
             }
