@@ -124,7 +124,7 @@ namespace Lenovo.Modern.ImController.ImClient.Services
             }
 
             string data = "queued message " + queued.Id + " for " + queued.AssociatedApp + " from " + queued.RequestingComponent;
-            foreach (Substitution resource in queued.Resources ?? new Substitution[0])
+            foreach (Substitution resource in queued.Resources)
             {
                 data += "; " + resource.Key + "=" + resource.Value;
             }

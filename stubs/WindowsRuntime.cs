@@ -57,7 +57,7 @@ namespace Windows.Management.Deployment
         {
             string names = Environment.GetEnvironmentVariable("LEPTOASTLNC_PACKAGES") ?? string.Empty;
             return names.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(name => new Package() { Id = new PackageId() { FamilyName = name.Trim() } })
+                .Select(name => new Package() { Id = new PackageId() { FamilyName = name } })
                 .ToList();
         }
     }
