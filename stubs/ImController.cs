@@ -1,6 +1,7 @@
 // Stand-in for the ImController broker client, whose server can't be had here: only the types
 // and members that MessageDispatcher calls. The broker's work is done in-process: a queue-message
-// request of the messaging contract is answered with what was queued; any other request gets no result.
+// request of the messaging contract is answered, later and on another thread, with what was queued;
+// any other request gets no result.
 using System;
 using System.IO;
 using System.Threading;
@@ -112,9 +113,14 @@ namespace Lenovo.Modern.ImController.ImClient.Services
     {
         public Task<BrokerRequestResult> MakeRequestAsync(ContractRequest request, IProgress<BrokerResponse> progress, CancellationToken cancelToken)
         {
+            return Task.Run(() => Answer(request));
+        }
+
+        private BrokerRequestResult Answer(ContractRequest request)
+        {
             if (request?.Name != ContractConstants.Get.ContractName || request.Command?.Name != ContractConstants.Get.CommandNameQueueMessageAction)
             {
-                return Task.FromResult<BrokerRequestResult>(null);
+                return null;
             }
 
             MessageQueueRequest queued;
@@ -133,7 +139,7 @@ namespace Lenovo.Modern.ImController.ImClient.Services
             {
                 Task = new BrokerTask() { ContractResponse = new ContractResponse() { Response = new ContractCommandResponse() { Data = data } } }
             };
-            return Task.FromResult(new BrokerRequestResult() { TaskId = Guid.NewGuid(), ResponseRetreivalTask = Task.FromResult(response) });
+            return new BrokerRequestResult() { TaskId = Guid.NewGuid(), ResponseRetreivalTask = Task.FromResult(response) };
         }
     }
 }

@@ -2,6 +2,7 @@ using Lenovo.Modern.ImController.ImClient.Services;
 using System;
 using System.Globalization;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Windows.Data.Xml.Dom;
 using Windows.Management.Deployment;
@@ -184,11 +185,11 @@ namespace LEPToastLnc
                }
             else if (IsEnterpriseInstalled)
             {
-                ShowToastByImcPluginAsync((int)AppVersion.ENTERPRISE);
+                ShowToastByImcPluginAsync((int)AppVersion.ENTERPRISE).Wait();
             }
             else if (IsVantageInstalled)
             {
-                ShowToastByImcPluginAsync((int)AppVersion.VANTAGE);
+                ShowToastByImcPluginAsync((int)AppVersion.VANTAGE).Wait();
             }
             else
             {
@@ -204,7 +205,7 @@ namespace LEPToastLnc
             myMutex.Close();
         }
 
-        async static void ShowToastByImcPluginAsync(int version)
+        async static Task ShowToastByImcPluginAsync(int version)
         {
             try
             {
