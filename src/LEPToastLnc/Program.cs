@@ -62,35 +62,35 @@ namespace LEPToastLnc
         {
             if (args.Length > 0)
             {
-                if (0 == args[0].ToString().CompareTo("IMPORTANT"))
+                if (0 == args[0].CompareTo("IMPORTANT"))
                 {
                     iMsgType = APP_LAUNCHED_TYPE_IMPORTANT;
                 }
-                else if (0 == args[0].ToString().CompareTo("NORMAL"))
+                else if (0 == args[0].CompareTo("NORMAL"))
                 {
                     iMsgType = APP_LAUNCHED_TYPE_NORMAL;
                 }
-                else if (0 == args[0].ToString().CompareTo("WIFI_DETECT_ON"))
+                else if (0 == args[0].CompareTo("WIFI_DETECT_ON"))
                 {
                     iMsgType = APP_LAUNCHED_TYPE_WIFI_DETECT_ON;
                 }
-                else if (0 == args[0].ToString().CompareTo("WIFI_DETECT_OFF"))
+                else if (0 == args[0].CompareTo("WIFI_DETECT_OFF"))
                 {
                     iMsgType = APP_LAUNCHED_TYPE_WIFI_DETECT_OFF;
                 }
-                else if (0 == args[0].ToString().CompareTo("TABLETBASE"))
+                else if (0 == args[0].CompareTo("TABLETBASE"))
                 {
                     iMsgType = APP_LAUNCHED_TYPE_TABLETBASE;
                 }
-                else if (0 == args[0].ToString().CompareTo("DOCK_USBC"))
+                else if (0 == args[0].CompareTo("DOCK_USBC"))
                 {
                     iMsgType = APP_LAUNCHED_TYPE_DOCK_USBC;
                 }
-                else if (0 == args[0].ToString().CompareTo("DOCK_TBT"))
+                else if (0 == args[0].CompareTo("DOCK_TBT"))
                 {
                     iMsgType = APP_LAUNCHED_TYPE_DOCK_TBT;
                 }
-                else if (0 == args[0].ToString().CompareTo("IS_UWP_INSTALLED"))
+                else if (0 == args[0].CompareTo("IS_UWP_INSTALLED"))
                 {
                     iMsgType = APP_LAUNCHED_TYPE_UWP_INSTALLED;
                 }
